@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+
+namespace hxs2chm
+{
+    public class IndexEntry
+    {
+        public string file;
+        public string context;
+        public SortedList<string, string> children;
+        public IndexEntry(string fileSpec, string Context)
+        {
+            file = fileSpec;
+            context = Context;
+            // children starts null, not empty; callers must null-check before adding or iterating.
+            children = null;
+        }
+    }
+}
