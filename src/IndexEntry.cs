@@ -3,6 +3,10 @@ using System.Collections.Generic;
 
 namespace hxs2chm
 {
+    /// <summary>
+    /// A keyword index term. It holds either one file and context or, when several pages share the
+    /// term, a child list mapping context to file.
+    /// </summary>
     public class IndexEntry
     {
         public string file;

@@ -72,7 +72,7 @@ class Hxs2Chm {
                                             "</HEAD><BODY>\r\n" +
                                             "<OBJECT type=\"text/site properties\">\r\n" +
                                             "\t<param name=\"";
-    public static string hhHeaderBk     =   "\"FrameName\" value=\"right";
+    public static string hhHeaderBk     =   "FrameName\" value=\"right";
     public static string hhHeaderBc     = "Window Styles\" value=\"0x800025\">\r\n" +
                                            "\t<param name=\"ImageType\" value=\"Folder";
     public static string hhHeaderC      =   "\">\r\n" +
@@ -431,8 +431,7 @@ CleanUp:
     //--------------
     static bool FindRootTocNode (string cfgSpec, XmlReader tocFile)
     {   do
-        {   tocFile.Read ();
-            string attrVal = tocFile.GetAttribute (tocUrlAttr);
+        {   string attrVal = tocFile.GetAttribute (tocUrlAttr);
 
             // The Url is compared with rootNodeFile ignoring case.
             if (attrVal != null  &&  String.Compare (attrVal, rootNodeFile, true) == 0)
@@ -572,10 +571,8 @@ CleanUp:
                 // Some files have titles like "Tool 1.23 beta" that upset our file system and parsing...
 
                 rlTitEndIdx = rlTitle.LastIndexOf ('.');
-                // Reads four characters after the title's last dot, but offset by the title's own
-                // index inside xmlBlock; a title whose dot lies near the end of the block makes
-                // Substring throw.
-                if (rlTitEndIdx > 0  &&  xmlBlock.Substring (rlTitEndIdx + 1, 4) != "Net")
+                // The title is cut at its last dot unless "Net" follows the dot.
+                if (rlTitEndIdx > 0  &&  !rlTitle.Substring (rlTitEndIdx + 1).StartsWith ("Net"))
                     rlTitle = rlTitle.Substring (0, rlTitEndIdx);
             }
             else
