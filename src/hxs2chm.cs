@@ -784,17 +784,18 @@ CleanUp:
             {   if (String.Compare (url, item.file, true) != 0  &&  context != item.context)
                 {   item.children = new SortedList<string, string> (4);
                     // The first entry moves into the child list, and file and context are cleared;
-                    // a non-null children list then marks the entry as a parent.
-                    item.children.Add (item.context, item.file);
-                    item.children.Add (context, url);
+                    // a non-null children list then marks the entry as a parent. A page without an
+                    // RLTitle is listed under its url.
+                    item.children.Add (item.context ?? item.file, item.file);
+                    item.children.Add (context ?? url, url);
                     item.file = null;
                     item.context = null;
                 }
             }
             else
-            {   i = item.children.IndexOfKey (context);
+            {   i = item.children.IndexOfKey (context ?? url);
                 if (i == -1)
-                    item.children.Add (context, url);
+                    item.children.Add (context ?? url, url);
             }
         }
 
