@@ -586,25 +586,25 @@ CleanUp:
 		}
 
         do
-        {   int rbIdx;
+        {   int termIdx;
 
             startIdx += indexAttrStr.Length;
             
             // Only keyword ('K') index entries are kept; other index types are skipped and the
             // search resumes after them.
             if (xmlBlock[startIdx] == 'K')
-            {   rbIdx = xmlBlock.IndexOf (termAttrStr, startIdx);
+            {   termIdx = xmlBlock.IndexOf (termAttrStr, startIdx);
 
                 // The Term attribute must start within 13 characters of the index type, so a Term
                 // belonging to a later element is not taken.
-                if (rbIdx > -1  &&  (rbIdx - startIdx) < 13)
-                {   rbIdx += termAttrStr.Length;
+                if (termIdx > -1  &&  (termIdx - startIdx) < 13)
+                {   termIdx += termAttrStr.Length;
 
-                    startIdx = xmlBlock.IndexOf ('"', rbIdx);
+                    startIdx = xmlBlock.IndexOf ('"', termIdx);
                     if (startIdx > -1)
-                        AddIndexEntry (url, rlTitle, xmlBlock.Substring (rbIdx, startIdx - rbIdx).Trim ());
+                        AddIndexEntry (url, rlTitle, xmlBlock.Substring (termIdx, startIdx - termIdx).Trim ());
                     else
-                        startIdx = rbIdx;
+                        startIdx = termIdx;
                 }
             }
 
